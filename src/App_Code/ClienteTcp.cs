@@ -1,0 +1,166 @@
+using System;
+using System.Linq;
+using System.Net.Sockets;
+using System.IO;
+using System.Windows.Forms;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using ComunicadorA1.Entities;
+using Newtonsoft.Json;
+using ComunicadorA1.DTO;
+using Newtonsoft.Json.Linq;
+
+namespace ComunicadorA1.App_Code
+{
+    public class ClienteTcp
+    {
+        public bool Conectado { get; set; }
+        StreamWriter stwEnviador;
+        StreamReader strReceptor;
+        TcpClient tcpClient;
+        private Thread MensagemThread { get; set; }
+        private readonly Gateway _gateway;
+        private readonly X509Certificate2 _certificado;
+        private readonly int _idEstabelecimento;
+        private readonly MdiForm _mdiForm;
+        private readonly string tokenvazio = Util.Encrypt("$renave$");
+        private PictureBox _pictureBox;
+
+        public ClienteTcp(Gateway gateway, X509Certificate2 certificado, int idEstabelecimento, MdiForm mdiForm, ref PictureBox pictureBox)
+        {
+            _gateway = gateway;
+            _certificado = certificado;
+            _mdiForm = mdiForm;
+            _idEstabelecimento = idEstabelecimento;
+            _pictureBox = pictureBox;
+        }
+
+        public void IniciarClienteTcp()
+        {
+            try
+            {
+                if (_gateway.Porta > 0)
+                {
+                    tcpClient = new TcpClient();
+                    tcpClient.Connect(_gateway.Ip, _gateway.Porta);
+                    Conectado = true;
+                    stwEnviador = new StreamWriter(tcpClient.GetStream());
+
+                    JObject json2 = new JObject
+                    {
+                        { "idSessao", -1 },
+                        { "SerialNumber", _certificado.SerialNumber }
+                    };
+
+                    TransacaoTcp transacao = new TransacaoTcp
+                    {
+                        Token = tokenvazio,
+                        IdEstabelecimento = _idEstabelecimento,
+                        CodigoTransacao = "IniciarConexao",
+                        Url = null,
+                        MetodoRequisicao = null,
+                        JsonEnvio = JsonConvert.SerializeObject(json2)
+                    };
+                    Util.GravaLog(tokenvazio, "ClienteTcp.cs", "IniciarClienteTcp", "Iniciar Cliente Tcp", string.Format("Connect {0}:{1}", _gateway.Ip, _gateway.Porta), false, true, _idEstabelecimento.ToString(), null, null, JsonConvert.SerializeObject(transacao));
+                    stwEnviador.WriteLine(Util.Encrypt(JsonConvert.SerializeObject(transacao)));
+                    stwEnviador.Flush();
+                    MensagemThread = new Thread(new ThreadStart(RecebeMensagens));
+                    MensagemThread.Start();
+                }
+            }
+            catch(Exception ex)
+            {
+                Util.GravaLog(tokenvazio, "ClienteTcp.cs", "IniciarClienteTcp", "Exception Iniciar Cliente Tcp", string.Format("Connect {0}:{1}", _gateway.Ip, _gateway.Porta), true, false, _idEstabelecimento.ToString(), null, null, ex.Message);
+                Thread.Sleep(5000);
+                IniciarClienteTcp();
+            }
+
+        }
+        private void RecebeMensagens()
+        {
+            string msg;
+            try
+            {
+                strReceptor = new StreamReader(tcpClient.GetStream());
+                while (Conectado)
+                {
+                    msg = strReceptor.ReadLine();
+                    msg = Util.Decrypt(msg);
+                    _mdiForm.AtualizaPictureBox(ref _pictureBox, "Amarela");
+                    TransacaoTcp x = JsonConvert.DeserializeObject<TransacaoTcp>(msg);
+                    if (x.CodigoTransacao == "IniciarConexao")
+                    {
+                        if (!x.JsonRetorno.Contains("Erro"))
+                        {
+                            Util.GravaLog(tokenvazio, "ClienteTcp.cs", "RecebeMensagens", "IniciarConexao", "idEstabelecimento " + _idEstabelecimento.ToString(), false, true, _idEstabelecimento.ToString(), null, null, msg);
+                            _mdiForm.AtualizaPictureBox(ref _pictureBox, "Verde");
+                        }
+                        else
+                        {
+                            Util.GravaLog(tokenvazio, "ClienteTcp.cs", "RecebeMensagens", "IniciarConexao", "idEstabelecimento " + _idEstabelecimento.ToString(), true, false, _idEstabelecimento.ToString(), null, null, msg);
+                            Conectado = false;
+                            _mdiForm.AtualizaPictureBox(ref _pictureBox, "Vermelha");
+                            return;
+                        }
+                    }
+                    else if (x.CodigoTransacao == "SondaConexaoAtiva")
+                    {
+                        _mdiForm.AtualizaPictureBox(ref _pictureBox, "Amarela");
+                        if (x.JsonEnvio.Contains("TESTE PORTA"))
+                        {
+                            Util.GravaLog(tokenvazio, "ClienteTcp.cs", "RecebeMensagens", "SondaConexaoAtiva", "idEstabelecimento " + _idEstabelecimento.ToString(), false, true, _idEstabelecimento.ToString(), null, null, msg);
+                            _mdiForm.AtualizaPictureBox(ref _pictureBox, "Verde");
+                        }
+                    }
+                    else
+                    {
+                        string wsRetorno = "";
+                        string txtPesquisa = "";
+                        var dtoDespachante = new DespachanteDto();
+                        TransacaoTcp transacao;
+                        try
+                        {
+                            wsRetorno = dtoDespachante.ComunicadorDTO(_idEstabelecimento.ToString(), _certificado, x.CodigoTransacao, x.Url, x.MetodoRequisicao, x.JsonEnvio, x.Token, x.IdProcesso == 0 ? "" : x.IdProcesso.ToString(), x.Placa, x.IdSessao, out txtPesquisa);
+                        }
+                        catch (Exception ex)
+                        {
+                            wsRetorno = ex.Message;
+                        }
+                        transacao = new TransacaoTcp
+                        {
+                            Token = x.Token,
+                            IdEstabelecimento = x.IdEstabelecimento,
+                            IdProcesso = x.IdProcesso,
+                            CodigoTransacao = x.CodigoTransacao,
+                            Url = x.Url,
+                            MetodoRequisicao = x.MetodoRequisicao,
+                            JsonEnvio = x.JsonEnvio,
+                            IdTransacao = txtPesquisa,
+                            JsonRetorno = wsRetorno
+                        };
+                        _mdiForm.AtualizaPictureBox(ref _pictureBox, "Verde");
+                        stwEnviador.WriteLine(Util.Encrypt(JsonConvert.SerializeObject(transacao)));
+                        stwEnviador.Flush();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Util.GravaLog(tokenvazio, "ClienteTcp.cs", "RecebeMensagens", "Exception", "idEstabelecimento " + _idEstabelecimento.ToString(), true, false, _idEstabelecimento.ToString(), null, null, "Gateway desconectou: " + ex.Message);
+                _mdiForm.AtualizaPictureBox(ref _pictureBox, "Vermelha");
+                Thread.Sleep(5000);
+                IniciarClienteTcp();
+            }
+        }
+        public void OnApplicationExit(object sender, EventArgs e)
+        {
+            if (Conectado)
+            {
+                Conectado = false;
+                stwEnviador.Close();
+                strReceptor.Close();
+                tcpClient.Close();
+            }
+        }
+    }
+}

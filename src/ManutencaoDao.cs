@@ -1,0 +1,246 @@
+using ComunicadorA1.Entities;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Text;
+
+namespace ComunicadorA1
+{
+    /// <summary>
+    /// Sends a named stored procedure, the token and its parameters as one JSON POST to the
+    /// service's ManutencaoDAO endpoint, and turns every failure into an InvalidOperationException.
+    /// </summary>
+    public class ManutencaoDao
+    {
+        private readonly string token;
+        public ManutencaoDao(string token)
+        {
+            // A null or empty token leaves the field null, so the request is sent with a null
+            // Token, the same as with the parameterless constructor.
+            if (!string.IsNullOrEmpty(token))
+            {
+                this.token = token;
+            }
+        }
+
+        public ManutencaoDao()
+        {
+        }
+        /// <summary>
+        /// The response body is opened and disposed without being read; success is only that
+        /// GetResponse returned without throwing.
+        /// </summary>
+        public void ExecutarProcedure(string NomeProcedure, Dictionary<string, object> parametros)
+        {
+            var jsonData = new ParametroAPI
+            {
+                Token = token,
+                NomeStoredProcedure = NomeProcedure,
+                parametros = parametros,
+            };
+
+            try
+            {
+                var httpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri($"{Util.BaseAddressStokeApi()}/ManutencaoDAO"));
+                httpWebRequest.ContentType = "application/json";
+
+                httpWebRequest.Method = "POST";
+                httpWebRequest.KeepAlive = true;
+
+                // The body must be fully written and the writer disposed before GetResponse, or
+                // the request is sent incomplete.
+                using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+                {
+                    string json = JsonConvert.SerializeObject(jsonData);
+                    streamWriter.Write(json);
+                    streamWriter.Flush();
+                }
+
+                using (var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                using (var responseStream = httpResponse.GetResponseStream())
+                using (var reader = new StreamReader(httpResponse.GetResponseStream()))
+                {
+                }
+            }
+            catch (WebException ex)
+            {
+                // The log text starts from the exception message and gains the status code and raw
+                // error body; the thrown message is built separately from the parsed body.
+                var errorResponseDetails = new StringBuilder(ex.Message);
+                string erroApi = "";
+                string objRetornoErro = "";
+                if (ex.Response != null)
+                {
+                    // Disposing ex.Response releases the connection kept open by KeepAlive.
+                    using (HttpWebResponse errorResponse = (HttpWebResponse)ex.Response)
+                    using (StreamReader reader = new StreamReader(errorResponse.GetResponseStream()))
+                    {
+                        erroApi = reader.ReadToEnd();
+                        errorResponseDetails.Append(string.Format(" errorResponse.StatusCode: {0}", errorResponse.StatusCode));
+                        if (erroApi != null && !string.IsNullOrEmpty(erroApi))
+                        {
+                            errorResponseDetails.Append(" API Stok-e: " + erroApi);
+                            // Assumes any non-empty error body is JSON shaped like ErroRenave; a
+                            // non-JSON body throws here, inside this catch, so it is neither
+                            // logged nor wrapped and leaves the method as it is.
+                            var erro = JsonConvert.DeserializeObject<ErroRenave>(erroApi);
+                            // With no format items this concatenates; a title "Placa inválida" and
+                            // detail "não encontrada" give "Placa inválida - não encontrada".
+                            objRetornoErro = string.Format(erro.titulo + " - " + erro.detalhe);
+                            if (!string.IsNullOrEmpty(erro.logIdRastreabilidade))
+                            {
+                                objRetornoErro = objRetornoErro + string.Format(".logIdRastreabilidade: " + erro.logIdRastreabilidade);
+                            }
+                        }
+                        else
+                        {
+                            // An empty error body falls back to the transport message, so the
+                            // thrown exception is never without text.
+                            objRetornoErro += ex.Message;
+                        }
+                    }
+                }
+                else
+                {
+                    objRetornoErro = ex.Message;
+                }
+                // ex is passed as null, so only the built text reaches the log, not the stack
+                // trace.
+                Util.GravaLog(
+                    token,
+                    "DAO/ManutencaoDAO.cs",
+                    System.Reflection.MethodBase.GetCurrentMethod().Name,
+                    "Tratamento de Erro",
+                    NomeProcedure,
+                    isApi: true,
+                    isLote: false,
+                    ETSLote: null,
+                    IdLote: null,
+                    ex: null,
+                    MsgException: errorResponseDetails.ToString());
+                // The WebException is not chained as InnerException; callers see only the readable
+                // message.
+                throw new InvalidOperationException(objRetornoErro);
+            }
+            catch (Exception ex)
+            {
+                Util.GravaLog(
+                    token,
+                    "DAO/ManutencaoDAO.cs",
+                    System.Reflection.MethodBase.GetCurrentMethod().Name,
+                    "Tratamento de Erro",
+                    NomeProcedure,
+                    isApi: true,
+                    isLote: false,
+                    ETSLote: null,
+                    IdLote: null,
+                    ex: null,
+                    MsgException: ex.Message);
+                throw new InvalidOperationException(ex.Message);
+            }
+        }
+        /// <summary>
+        /// Same request as ExecutarProcedure, but the response body is deserialized as a JSON array
+        /// of T.
+        /// </summary>
+        public List<T> ExecutarProcedureList<T>(string nomeProcedure, Dictionary<string, object> parametros )
+        {
+            var jsonData = new ParametroAPI
+            {
+                Token = token,
+                NomeStoredProcedure = nomeProcedure,
+                parametros = parametros,
+            };
+            try
+            {
+                var httpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri(string.Format("{0}/ManutencaoDAO", Util.BaseAddressStokeApi())));
+                httpWebRequest.ContentType = "application/json";
+
+                httpWebRequest.Method = "POST";
+                httpWebRequest.KeepAlive = true;
+
+                using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+                {
+                    string json = JsonConvert.SerializeObject(jsonData);
+                    streamWriter.Write(json);
+                    streamWriter.Flush();
+                }
+
+                using (var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                using (var responseStream = httpResponse.GetResponseStream())
+                using (var reader = new StreamReader(httpResponse.GetResponseStream()))
+                {
+                    var jResult = reader.ReadToEnd();
+                    // A body of "null" yields null rather than an empty list, and a body that is
+                    // not an array of T throws and is wrapped by the general catch below.
+                    return JsonConvert.DeserializeObject<List<T>>(jResult);
+                }
+
+            }
+            catch (WebException ex)
+            {
+                var errorResponseDetails = new StringBuilder($"{MethodBase.GetCurrentMethod().Name} {nomeProcedure}. ex.Message: {ex.Message}");
+                string erroApi = "";
+                string objRetornoErro = "";
+                if (ex.Response != null)
+                {
+                    using (HttpWebResponse errorResponse = (HttpWebResponse)ex.Response)
+                    using (StreamReader reader = new StreamReader(errorResponse.GetResponseStream()))
+                    {
+                        erroApi = reader.ReadToEnd();
+                        errorResponseDetails.Append(" errorResponse.StatusCode: " + errorResponse.StatusCode.ToString());
+                        // Unlike ExecutarProcedure there is no fallback here: an empty error body
+                        // with a response leaves objRetornoErro empty, so the thrown exception
+                        // carries an empty message.
+                        if (erroApi != null && !string.IsNullOrEmpty(erroApi))
+                        {
+                            errorResponseDetails.Append(" API Stok-e: " + erroApi);
+                            var erro = JsonConvert.DeserializeObject<ErroRenave>(erroApi);
+                            objRetornoErro = string.Format("{0} - {1}", erro.titulo, erro.detalhe);
+                            if (!string.IsNullOrEmpty(erro.logIdRastreabilidade))
+                            {
+                                objRetornoErro = objRetornoErro + string.Format(".logIdRastreabilidade: {0}", erro.logIdRastreabilidade);
+                            }
+                        }
+                    }
+                }
+                else { objRetornoErro = ex.Message; }
+                // The file name logged differs from the one logged by ExecutarProcedure, so log
+                // searches by file must use both.
+                Util.GravaLog(
+                    token: token,
+                    NomeArquivo: "DAO/ManutencaoDAOGenerico.cs",
+                    NomeMetodo: MethodBase.GetCurrentMethod().Name,
+                    NomeMensagem: "Tratamento de erro",
+                    NomeProcedure: nomeProcedure, 
+                    isApi: true,
+                    isLote: false,
+                    ETSLote: null,
+                    IdLote: null,
+                    ex: null,
+                    MsgException: errorResponseDetails.ToString());
+                throw new InvalidOperationException(objRetornoErro);
+            }
+            catch (Exception ex)
+            {
+                Util.GravaLog(
+                    token: token,
+                    NomeArquivo: "DAO/ManutencaoDAOGenerico.cs",
+                    NomeMetodo: MethodBase.GetCurrentMethod().Name,
+                    NomeMensagem: "Tratamento de Erro",
+                    NomeProcedure: nomeProcedure,
+                    isApi: true,
+                    isLote: false,
+                    ETSLote: null,
+                    IdLote: null,
+                    ex: null,
+                    MsgException: ex.Message);
+                throw new InvalidOperationException(ex.Message);
+            }
+        }
+
+    }
+}
