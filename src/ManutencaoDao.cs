@@ -107,20 +107,19 @@ namespace ComunicadorA1
                 {
                     objRetornoErro = ex.Message;
                 }
-                // ex is passed as null, so only the built text reaches the log, not the stack
-                // trace.
+                // Only the built text reaches the log, not the stack trace.
                 Util.GravaLog(
                     token,
                     "DAO/ManutencaoDAO.cs",
                     System.Reflection.MethodBase.GetCurrentMethod().Name,
                     "Tratamento de Erro",
                     NomeProcedure,
-                    isApi: true,
-                    isLote: false,
-                    ETSLote: null,
-                    IdLote: null,
-                    ex: null,
-                    MsgException: errorResponseDetails.ToString());
+                    isErro: true,
+                    isLog: false,
+                    idEstabelecimento: null,
+                    idProcesso: null,
+                    placa: null,
+                    texto: errorResponseDetails.ToString());
                 // The WebException is not chained as InnerException; callers see only the readable
                 // message.
                 throw new InvalidOperationException(objRetornoErro);
@@ -133,12 +132,12 @@ namespace ComunicadorA1
                     System.Reflection.MethodBase.GetCurrentMethod().Name,
                     "Tratamento de Erro",
                     NomeProcedure,
-                    isApi: true,
-                    isLote: false,
-                    ETSLote: null,
-                    IdLote: null,
-                    ex: null,
-                    MsgException: ex.Message);
+                    isErro: true,
+                    isLog: false,
+                    idEstabelecimento: null,
+                    idProcesso: null,
+                    placa: null,
+                    texto: ex.Message);
                 throw new InvalidOperationException(ex.Message);
             }
         }
@@ -212,32 +211,32 @@ namespace ComunicadorA1
                 // searches by file must use both.
                 Util.GravaLog(
                     token: token,
-                    NomeArquivo: "DAO/ManutencaoDAOGenerico.cs",
-                    NomeMetodo: MethodBase.GetCurrentMethod().Name,
-                    NomeMensagem: "Tratamento de erro",
-                    NomeProcedure: nomeProcedure, 
-                    isApi: true,
-                    isLote: false,
-                    ETSLote: null,
-                    IdLote: null,
-                    ex: null,
-                    MsgException: errorResponseDetails.ToString());
+                    arquivo: "DAO/ManutencaoDAOGenerico.cs",
+                    metodo: MethodBase.GetCurrentMethod().Name,
+                    escopo: "Tratamento de erro",
+                    chave: nomeProcedure, 
+                    isErro: true,
+                    isLog: false,
+                    idEstabelecimento: null,
+                    idProcesso: null,
+                    placa: null,
+                    texto: errorResponseDetails.ToString());
                 throw new InvalidOperationException(objRetornoErro);
             }
             catch (Exception ex)
             {
                 Util.GravaLog(
                     token: token,
-                    NomeArquivo: "DAO/ManutencaoDAOGenerico.cs",
-                    NomeMetodo: MethodBase.GetCurrentMethod().Name,
-                    NomeMensagem: "Tratamento de Erro",
-                    NomeProcedure: nomeProcedure,
-                    isApi: true,
-                    isLote: false,
-                    ETSLote: null,
-                    IdLote: null,
-                    ex: null,
-                    MsgException: ex.Message);
+                    arquivo: "DAO/ManutencaoDAOGenerico.cs",
+                    metodo: MethodBase.GetCurrentMethod().Name,
+                    escopo: "Tratamento de Erro",
+                    chave: nomeProcedure,
+                    isErro: true,
+                    isLog: false,
+                    idEstabelecimento: null,
+                    idProcesso: null,
+                    placa: null,
+                    texto: ex.Message);
                 throw new InvalidOperationException(ex.Message);
             }
         }

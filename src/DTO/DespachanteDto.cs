@@ -28,6 +28,8 @@ namespace ComunicadorA1.DTO
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = ConfiguracaoSistema.VersaoTls;
                 httpRequest.ClientCertificates.Add(Certificado);
+                // Uma conexão mantida aberta guarda o certificado do seu handshake TLS: uma por certificado.
+                httpRequest.ConnectionGroupName = Certificado.Thumbprint;
                 httpRequest.Method = Metodo;
                 httpRequest.KeepAlive = true;
                 httpRequest.ContentType = "application/json";
