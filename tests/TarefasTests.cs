@@ -108,13 +108,13 @@ namespace ComunicadorA1.Tests
         {
             string arquivo = Path.Combine(Application.StartupPath, "LOG", "Log_" + DateTime.Today.ToString("yyyyMMdd") + ".log");
             string texto = "teste " + Guid.NewGuid();
-            int linhas = File.Exists(arquivo) ? File.ReadAllLines(arquivo).Length : 0;
+            if (Directory.Exists(Path.GetDirectoryName(arquivo)))
+                Directory.Delete(Path.GetDirectoryName(arquivo), true);
 
             Limitado(() => Util.GravaLog(null, "TarefasTests.cs", "GravaOLogNoArquivoENaApi", "Teste", "chave", false, true, null, null, null, texto));
 
-            var novas = File.ReadAllLines(arquivo).Skip(linhas).ToList();
-            Assert.Single(novas);
-            Assert.EndsWith("|TarefasTests.cs|GravaOLogNoArquivoENaApi|Teste|chave|False|True||||" + texto, novas[0]);
+            var linha = Assert.Single(File.ReadAllLines(arquivo));
+            Assert.EndsWith("|TarefasTests.cs|GravaOLogNoArquivoENaApi|Teste|chave|False|True||||" + texto, linha);
             // O que o stand-in da API de estoque imprime (stubs/start).
             Assert.Contains("\"@Texto\":\"" + texto + "\"", File.ReadAllText("/tmp/comunicador-stubs/saida.log"));
         }
@@ -128,24 +128,56 @@ namespace ComunicadorA1.Tests
             Assert.Contains("CN=LOJA SEM CNPJ", assuntos);
         }
 
+        [Fact]
+        public void JanelaMostraOCertificadoEConectaOsGatewaysQuandoAValidacaoTermina()
+        {
+            using (var gateway = new GatewayDeTeste())
+            {
+                var certificado = new CertificadoLojista { Certificado = Certificado("LOJA TESTE LTDA"), NomeEstabelecimento = "LOJA TESTE LTDA" };
+                ConfiguracaoSistema.CertificadosLojista = new List<CertificadoLojista> { certificado };
+                var atualiza = typeof(MdiForm).GetMethod("AtualizaCertificados", BindingFlags.NonPublic | BindingFlags.Instance);
+                atualiza.Invoke(gateway.MdiForm, new object[] { null, EventArgs.Empty });
+
+                certificado.CnpjEstabelecimento = "11222333000181";
+                certificado.MensagemRetornoRenave = "CERTIFICADO AUTORIZADO RENAVE";
+                certificado.ListaGateway = new List<Gateway> { gateway.Gateway };
+                atualiza.Invoke(gateway.MdiForm, new object[] { null, EventArgs.Empty });
+
+                Assert.Equal("IniciarConexao", gateway.Aceita("{}").CodigoTransacao);
+                Assert.Contains("LOJA TESTE LTDA - CNPJ: 11222333000181 - CERTIFICADO AUTORIZADO RENAVE", Textos(gateway.MdiForm));
+            }
+        }
+
+        static IEnumerable<string> Textos(Control controle) =>
+            controle.Controls.Cast<Control>().SelectMany(filho => Textos(filho).Prepend(filho.Text));
+
         // O gateway, do outro lado do ClienteTcp de uma MdiForm.
         class GatewayDeTeste : IDisposable
         {
             readonly TcpListener ouvinte = new TcpListener(IPAddress.Loopback, 0);
-            readonly Gateway gateway = new Gateway { Ip = "127.0.0.1", IdEstabelecimento = 1 };
-            readonly MdiForm mdiForm = new MdiForm();
             TcpClient conexao;
             StreamReader leitor;
             StreamWriter escritor;
+            public readonly Gateway Gateway = new Gateway { Ip = "127.0.0.1", IdEstabelecimento = 1 };
+            public readonly MdiForm MdiForm = new MdiForm();
             public PictureBox Luz = new PictureBox();
             public ClienteTcp Cliente;
 
-            public TransacaoTcp Conecta(string jsonRetorno)
+            public GatewayDeTeste()
             {
                 ouvinte.Start();
-                gateway.Porta = ((IPEndPoint)ouvinte.LocalEndpoint).Port;
-                Cliente = new ClienteTcp(gateway, Certificado("LOJA TESTE LTDA"), 1, mdiForm, ref Luz);
+                Gateway.Porta = ((IPEndPoint)ouvinte.LocalEndpoint).Port;
+            }
+
+            public TransacaoTcp Conecta(string jsonRetorno)
+            {
+                Cliente = new ClienteTcp(Gateway, Certificado("LOJA TESTE LTDA"), 1, MdiForm, ref Luz);
                 new Thread(Cliente.IniciarClienteTcp) { IsBackground = true }.Start();
+                return Aceita(jsonRetorno);
+            }
+
+            public TransacaoTcp Aceita(string jsonRetorno)
+            {
                 var aceita = ouvinte.AcceptTcpClientAsync();
                 Assert.True(aceita.Wait(30000), "o ClienteTcp não conectou");
                 conexao = aceita.Result;
@@ -171,11 +203,11 @@ namespace ComunicadorA1.Tests
             public void Dispose()
             {
                 // Porta 0: o ClienteTcp não reconecta depois de fechado.
-                gateway.Porta = 0;
+                Gateway.Porta = 0;
                 Cliente?.OnApplicationExit(null, EventArgs.Empty);
                 conexao?.Close();
                 ouvinte.Stop();
-                mdiForm.Dispose();
+                MdiForm.Dispose();
             }
         }
 
