@@ -1,13 +1,11 @@
 // Stand-in for the stock API's POST /api/ManutencaoDAO (ManutencaoDao): runs the stored procedures
 // that the program names against this stand-in's own data, dados.json and a transaction counter.
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 static class ApiEstoque
 {
     const string Host = "api.local-vendor.example";
-    static readonly JsonSerializerOptions legivel = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     static int ultimaTransacao;
 
     public static void Mapear(WebApplication app, JsonElement dados)
@@ -19,11 +17,11 @@ static class ApiEstoque
             switch (procedure)
             {
                 case "stp_Sys_Log_Gravar":
-                    Console.WriteLine($"[log] {parametros.ToJsonString(legivel)}");
+                    Console.WriteLine($"[log] {parametros.ToJsonString(Resposta.Legivel)}");
                     return Results.Ok();
                 case "stp_Est_Transacao_Ins":
                     var idTransacao = Interlocked.Increment(ref ultimaTransacao).ToString();
-                    Console.WriteLine($"[transacao {idTransacao}] {parametros.ToJsonString(legivel)}");
+                    Console.WriteLine($"[transacao {idTransacao}] {parametros.ToJsonString(Resposta.Legivel)}");
                     return Resposta.Json(new[] { new { IdTransacao = idTransacao } });
                 case "stp_Tray_Sel":
                     var cnpj = (string?)parametros["@CnpjEstabelecimento"];

@@ -51,9 +51,9 @@ static class Gateway
                 var aceito = (int?)transacao["IdEstabelecimento"] == idEstabelecimento;
                 transacao["JsonRetorno"] = JsonSerializer.Serialize(aceito
                     ? (object)new { Mensagem = "Conexão aceita" }
-                    : new { Erro = $"O estabelecimento {transacao["IdEstabelecimento"]} não usa este gateway" });
+                    : new { Erro = $"O estabelecimento {transacao["IdEstabelecimento"]} não usa este gateway" }, Resposta.Legivel);
                 lock (escritor)
-                    escritor.WriteLine(Encrypt(transacao.ToJsonString()));
+                    escritor.WriteLine(Encrypt(transacao.ToJsonString(Resposta.Legivel)));
                 if (aceito)
                     lock (conectados)
                         conectados.Add(new Conexao(cliente, escritor, idEstabelecimento));
@@ -103,7 +103,7 @@ static class Gateway
                 {
                     transacao["IdEstabelecimento"] = conexao.IdEstabelecimento;
                     lock (conexao.Escritor)
-                        conexao.Escritor.WriteLine(Encrypt(transacao.ToJsonString()));
+                        conexao.Escritor.WriteLine(Encrypt(transacao.ToJsonString(Resposta.Legivel)));
                 }
         }
     }

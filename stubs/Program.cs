@@ -4,6 +4,7 @@
 using System.Net;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 
@@ -24,10 +25,13 @@ Gateway.Iniciar(dados);
 app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine("stand-ins prontos"));
 app.Run();
 
-static partial class Resposta
+static class Resposta
 {
+    // Acentos como texto, legíveis no que os stand-ins imprimem.
+    public static readonly JsonSerializerOptions Legivel = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     public static IResult Json(object? corpo, int status = 200) =>
-        Results.Text(JsonSerializer.Serialize(corpo), "application/json", statusCode: status);
+        Results.Text(JsonSerializer.Serialize(corpo, Legivel), "application/json", statusCode: status);
 
     // O corpo de erro no formato de ErroRenave.
     public static IResult Erro(int status, string titulo, string detalhe) => Json(new
