@@ -83,16 +83,22 @@ namespace ComunicadorA1
                         if (erroApi != null && !string.IsNullOrEmpty(erroApi))
                         {
                             errorResponseDetails.Append(" API Stok-e: " + erroApi);
-                            // Assumes any non-empty error body is JSON shaped like ErroRenave; a
-                            // non-JSON body throws here, inside this catch, so it is neither
-                            // logged nor wrapped and leaves the method as it is.
-                            var erro = JsonConvert.DeserializeObject<ErroRenave>(erroApi);
-                            // With no format items this concatenates; a title "Placa inválida" and
-                            // detail "não encontrada" give "Placa inválida - não encontrada".
-                            objRetornoErro = string.Format(erro.titulo + " - " + erro.detalhe);
-                            if (!string.IsNullOrEmpty(erro.logIdRastreabilidade))
+                            // A body shaped like ErroRenave; one that is not JSON (an HTML error
+                            // page) is only logged, and the transport message is thrown.
+                            try
                             {
-                                objRetornoErro = objRetornoErro + string.Format(".logIdRastreabilidade: " + erro.logIdRastreabilidade);
+                                var erro = JsonConvert.DeserializeObject<ErroRenave>(erroApi);
+                                // A title "Placa inválida" and detail "não encontrada" give
+                                // "Placa inválida - não encontrada".
+                                objRetornoErro = string.Format("{0} - {1}", erro.titulo, erro.detalhe);
+                                if (!string.IsNullOrEmpty(erro.logIdRastreabilidade))
+                                {
+                                    objRetornoErro = objRetornoErro + string.Format(".logIdRastreabilidade: {0}", erro.logIdRastreabilidade);
+                                }
+                            }
+                            catch (JsonException)
+                            {
+                                objRetornoErro = ex.Message;
                             }
                         }
                         else
@@ -107,37 +113,41 @@ namespace ComunicadorA1
                 {
                     objRetornoErro = ex.Message;
                 }
-                // Only the built text reaches the log, not the stack trace.
-                Util.GravaLog(
-                    token,
-                    "DAO/ManutencaoDAO.cs",
-                    System.Reflection.MethodBase.GetCurrentMethod().Name,
-                    "Tratamento de Erro",
-                    NomeProcedure,
-                    isErro: true,
-                    isLog: false,
-                    idEstabelecimento: null,
-                    idProcesso: null,
-                    placa: null,
-                    texto: errorResponseDetails.ToString());
+                // Only the built text reaches the log, not the stack trace. A failure of the log
+                // procedure itself is not logged through it again (GravaLog shows it), or each
+                // attempt would start the next until the stack overflows.
+                if (NomeProcedure != "stp_Sys_Log_Gravar")
+                    Util.GravaLog(
+                        token,
+                        "DAO/ManutencaoDAO.cs",
+                        System.Reflection.MethodBase.GetCurrentMethod().Name,
+                        "Tratamento de Erro",
+                        NomeProcedure,
+                        isErro: true,
+                        isLog: false,
+                        idEstabelecimento: null,
+                        idProcesso: null,
+                        placa: null,
+                        texto: errorResponseDetails.ToString());
                 // The WebException is not chained as InnerException; callers see only the readable
                 // message.
                 throw new InvalidOperationException(objRetornoErro);
             }
             catch (Exception ex)
             {
-                Util.GravaLog(
-                    token,
-                    "DAO/ManutencaoDAO.cs",
-                    System.Reflection.MethodBase.GetCurrentMethod().Name,
-                    "Tratamento de Erro",
-                    NomeProcedure,
-                    isErro: true,
-                    isLog: false,
-                    idEstabelecimento: null,
-                    idProcesso: null,
-                    placa: null,
-                    texto: ex.Message);
+                if (NomeProcedure != "stp_Sys_Log_Gravar")
+                    Util.GravaLog(
+                        token,
+                        "DAO/ManutencaoDAO.cs",
+                        System.Reflection.MethodBase.GetCurrentMethod().Name,
+                        "Tratamento de Erro",
+                        NomeProcedure,
+                        isErro: true,
+                        isLog: false,
+                        idEstabelecimento: null,
+                        idProcesso: null,
+                        placa: null,
+                        texto: ex.Message);
                 throw new InvalidOperationException(ex.Message);
             }
         }
@@ -191,18 +201,28 @@ namespace ComunicadorA1
                     {
                         erroApi = reader.ReadToEnd();
                         errorResponseDetails.Append(" errorResponse.StatusCode: " + errorResponse.StatusCode.ToString());
-                        // Unlike ExecutarProcedure there is no fallback here: an empty error body
-                        // with a response leaves objRetornoErro empty, so the thrown exception
-                        // carries an empty message.
+                        // As in ExecutarProcedure, an empty or non-JSON error body falls back to
+                        // the transport message, so the thrown exception is never without text.
                         if (erroApi != null && !string.IsNullOrEmpty(erroApi))
                         {
                             errorResponseDetails.Append(" API Stok-e: " + erroApi);
-                            var erro = JsonConvert.DeserializeObject<ErroRenave>(erroApi);
-                            objRetornoErro = string.Format("{0} - {1}", erro.titulo, erro.detalhe);
-                            if (!string.IsNullOrEmpty(erro.logIdRastreabilidade))
+                            try
                             {
-                                objRetornoErro = objRetornoErro + string.Format(".logIdRastreabilidade: {0}", erro.logIdRastreabilidade);
+                                var erro = JsonConvert.DeserializeObject<ErroRenave>(erroApi);
+                                objRetornoErro = string.Format("{0} - {1}", erro.titulo, erro.detalhe);
+                                if (!string.IsNullOrEmpty(erro.logIdRastreabilidade))
+                                {
+                                    objRetornoErro = objRetornoErro + string.Format(".logIdRastreabilidade: {0}", erro.logIdRastreabilidade);
+                                }
                             }
+                            catch (JsonException)
+                            {
+                                objRetornoErro = ex.Message;
+                            }
+                        }
+                        else
+                        {
+                            objRetornoErro = ex.Message;
                         }
                     }
                 }

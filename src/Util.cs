@@ -40,6 +40,8 @@ namespace ComunicadorA1
             {
                 if (erro.ListaErro != null)
                     MenssagemErro(erro.ListaErro[0].Mensagem);
+                else
+                    MenssagemErro(erro.Message);
             }            
             catch (Exception erro)
             {
@@ -104,6 +106,8 @@ namespace ComunicadorA1
             {
                 if (erro.ListaErro != null)
                     throw new InvalidOperationException(erro.ListaErro[0].Mensagem);
+                else
+                    throw new InvalidOperationException(erro.Message);
             }
             catch (Exception erro)
             {

@@ -176,7 +176,8 @@ namespace ComunicadorA1
 
         private void FrmLogin_Paint(object sender, PaintEventArgs e)
         {
-            y1 = this.Height * 80 / 100;
+            // A linha do topo da faixa; o campo y1 guarda o ponto de arraste (FrmLogin_MouseMove).
+            int y1 = this.Height * 80 / 100;
 
             int localalturaFinal = (this.Height * 21) / 100;
             Color color1 = Color.FromArgb(255, 21, 45, 67);

@@ -75,6 +75,10 @@ namespace ComunicadorA1.Tests
                 Assert.StartsWith("[WSRenave]" + Environment.NewLine + "Placa não informada.", recusa.JsonRetorno);
                 Assert.False(string.IsNullOrEmpty(recusa.IdTransacao));
                 Assert.Equal(Color.LimeGreen, gateway.Luz.BackColor);
+
+                // Ao sair do programa a leitura interrompida não é um gateway que desconectou.
+                gateway.Cliente.OnApplicationExit(null, EventArgs.Empty);
+                Assert.False(gateway.Reconectou(), "reconectou depois de fechado");
             }
         }
 
@@ -195,6 +199,9 @@ namespace ComunicadorA1.Tests
                 Envia(new TransacaoTcp { Token = "teste", IdEstabelecimento = 1, CodigoTransacao = "estoques", Url = url, MetodoRequisicao = metodo, JsonEnvio = jsonEnvio });
                 return Recebe();
             }
+
+            // O ClienteTcp reconecta 5 s depois de perder a conexão.
+            public bool Reconectou() => ouvinte.AcceptTcpClientAsync().Wait(7000);
 
             void Envia(TransacaoTcp transacao) => escritor.WriteLine(Util.Encrypt(JsonConvert.SerializeObject(transacao)));
 

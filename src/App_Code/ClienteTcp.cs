@@ -37,44 +37,47 @@ namespace ComunicadorA1.App_Code
 
         public void IniciarClienteTcp()
         {
-            try
+            while (true)
             {
-                if (_gateway.Porta > 0)
+                try
                 {
-                    tcpClient = new TcpClient();
-                    tcpClient.Connect(_gateway.Ip, _gateway.Porta);
-                    Conectado = true;
-                    stwEnviador = new StreamWriter(tcpClient.GetStream());
-
-                    JObject json2 = new JObject
+                    if (_gateway.Porta > 0)
                     {
-                        { "idSessao", -1 },
-                        { "SerialNumber", _certificado.SerialNumber }
-                    };
+                        tcpClient = new TcpClient();
+                        tcpClient.Connect(_gateway.Ip, _gateway.Porta);
+                        Conectado = true;
+                        stwEnviador = new StreamWriter(tcpClient.GetStream());
 
-                    TransacaoTcp transacao = new TransacaoTcp
-                    {
-                        Token = tokenvazio,
-                        IdEstabelecimento = _idEstabelecimento,
-                        CodigoTransacao = "IniciarConexao",
-                        Url = null,
-                        MetodoRequisicao = null,
-                        JsonEnvio = JsonConvert.SerializeObject(json2)
-                    };
-                    Util.GravaLog(tokenvazio, "ClienteTcp.cs", "IniciarClienteTcp", "Iniciar Cliente Tcp", string.Format("Connect {0}:{1}", _gateway.Ip, _gateway.Porta), false, true, _idEstabelecimento.ToString(), null, null, JsonConvert.SerializeObject(transacao));
-                    stwEnviador.WriteLine(Util.Encrypt(JsonConvert.SerializeObject(transacao)));
-                    stwEnviador.Flush();
-                    MensagemThread = new Thread(new ThreadStart(RecebeMensagens));
-                    MensagemThread.Start();
+                        JObject json2 = new JObject
+                        {
+                            { "idSessao", -1 },
+                            { "SerialNumber", _certificado.SerialNumber }
+                        };
+
+                        TransacaoTcp transacao = new TransacaoTcp
+                        {
+                            Token = tokenvazio,
+                            IdEstabelecimento = _idEstabelecimento,
+                            CodigoTransacao = "IniciarConexao",
+                            Url = null,
+                            MetodoRequisicao = null,
+                            JsonEnvio = JsonConvert.SerializeObject(json2)
+                        };
+                        Util.GravaLog(tokenvazio, "ClienteTcp.cs", "IniciarClienteTcp", "Iniciar Cliente Tcp", string.Format("Connect {0}:{1}", _gateway.Ip, _gateway.Porta), false, true, _idEstabelecimento.ToString(), null, null, JsonConvert.SerializeObject(transacao));
+                        stwEnviador.WriteLine(Util.Encrypt(JsonConvert.SerializeObject(transacao)));
+                        stwEnviador.Flush();
+                        MensagemThread = new Thread(new ThreadStart(RecebeMensagens));
+                        MensagemThread.Start();
+                    }
+                    return;
+                }
+                catch(Exception ex)
+                {
+                    tcpClient.Close();
+                    Util.GravaLog(tokenvazio, "ClienteTcp.cs", "IniciarClienteTcp", "Exception Iniciar Cliente Tcp", string.Format("Connect {0}:{1}", _gateway.Ip, _gateway.Porta), true, false, _idEstabelecimento.ToString(), null, null, ex.Message);
+                    Thread.Sleep(5000);
                 }
             }
-            catch(Exception ex)
-            {
-                Util.GravaLog(tokenvazio, "ClienteTcp.cs", "IniciarClienteTcp", "Exception Iniciar Cliente Tcp", string.Format("Connect {0}:{1}", _gateway.Ip, _gateway.Porta), true, false, _idEstabelecimento.ToString(), null, null, ex.Message);
-                Thread.Sleep(5000);
-                IniciarClienteTcp();
-            }
-
         }
         private void RecebeMensagens()
         {
@@ -99,6 +102,7 @@ namespace ComunicadorA1.App_Code
                         {
                             Util.GravaLog(tokenvazio, "ClienteTcp.cs", "RecebeMensagens", "IniciarConexao", "idEstabelecimento " + _idEstabelecimento.ToString(), true, false, _idEstabelecimento.ToString(), null, null, msg);
                             Conectado = false;
+                            tcpClient.Close();
                             _mdiForm.AtualizaPictureBox(ref _pictureBox, "Vermelha");
                             return;
                         }
@@ -146,6 +150,10 @@ namespace ComunicadorA1.App_Code
             }
             catch (Exception ex)
             {
+                // Fechado por OnApplicationExit: não é o gateway que desconectou.
+                if (!Conectado)
+                    return;
+                tcpClient.Close();
                 Util.GravaLog(tokenvazio, "ClienteTcp.cs", "RecebeMensagens", "Exception", "idEstabelecimento " + _idEstabelecimento.ToString(), true, false, _idEstabelecimento.ToString(), null, null, "Gateway desconectou: " + ex.Message);
                 _mdiForm.AtualizaPictureBox(ref _pictureBox, "Vermelha");
                 Thread.Sleep(5000);

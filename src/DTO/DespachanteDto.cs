@@ -74,7 +74,7 @@ namespace ComunicadorA1.DTO
                             {
                                 msg = "[WSRenave] O certificado utilizado não está autorizado para operar o RENAVE. É necessário validar o certificado no site do Credencia: https://credencia.estaleiro.serpro.gov.br/";
                             }
-                            if (errorResponse.StatusCode.ToString() == "Forbidden")
+                            else if (errorResponse.StatusCode.ToString() == "Forbidden")
                             {
                                 msg = "[WSRenave] O certificado utilizado não está autorizado para operar o RENAVE. É necessário validar o certificado no site do Credencia: https://credencia.estaleiro.serpro.gov.br/";
                             }
@@ -89,7 +89,7 @@ namespace ComunicadorA1.DTO
                                         msg = SerializeErroRenave(wsRenaveErro, ex.Message);
                                     } catch (Exception)
                                     {
-                                        throw new InvalidOperationException(wsRenave);
+                                        msg = wsRenave;
                                     }
                                 }
                             }
