@@ -10,7 +10,6 @@ using System.Threading;
 using System.Windows.Forms;
 using ComunicadorA1.App_Code;
 using ComunicadorA1.Entities;
-using System.Runtime;
 
 namespace ComunicadorA1
 {

@@ -3,9 +3,7 @@ using ComunicadorA1.Entities;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Policy;
 
 namespace ComunicadorA1.App_Code
 {

@@ -1,10 +1,8 @@
 using ComunicadorA1.Entities;
 using Newtonsoft.Json;
 using System;
-using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
 
