@@ -61,7 +61,7 @@ namespace ComunicadorA1
 
                 using (var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 using (var responseStream = httpResponse.GetResponseStream())
-                using (var reader = new StreamReader(httpResponse.GetResponseStream()))
+                using (var reader = new StreamReader(responseStream))
                 {
                 }
             }
@@ -80,7 +80,7 @@ namespace ComunicadorA1
                     {
                         erroApi = reader.ReadToEnd();
                         errorResponseDetails.Append(string.Format(" errorResponse.StatusCode: {0}", errorResponse.StatusCode));
-                        if (erroApi != null && !string.IsNullOrEmpty(erroApi))
+                        if (!string.IsNullOrEmpty(erroApi))
                         {
                             errorResponseDetails.Append(" API Stok-e: " + erroApi);
                             // A body shaped like ErroRenave; one that is not JSON (an HTML error
@@ -180,7 +180,7 @@ namespace ComunicadorA1
 
                 using (var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 using (var responseStream = httpResponse.GetResponseStream())
-                using (var reader = new StreamReader(httpResponse.GetResponseStream()))
+                using (var reader = new StreamReader(responseStream))
                 {
                     var jResult = reader.ReadToEnd();
                     // A body of "null" yields null rather than an empty list, and a body that is
@@ -203,7 +203,7 @@ namespace ComunicadorA1
                         errorResponseDetails.Append(" errorResponse.StatusCode: " + errorResponse.StatusCode.ToString());
                         // As in ExecutarProcedure, an empty or non-JSON error body falls back to
                         // the transport message, so the thrown exception is never without text.
-                        if (erroApi != null && !string.IsNullOrEmpty(erroApi))
+                        if (!string.IsNullOrEmpty(erroApi))
                         {
                             errorResponseDetails.Append(" API Stok-e: " + erroApi);
                             try

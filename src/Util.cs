@@ -207,11 +207,11 @@ namespace ComunicadorA1
         {
             var key = Util.Key();
             byte[] keyArray;
-            var toEncryptArray = UTF8Encoding.UTF8.GetBytes(toEncrypt);
+            var toEncryptArray = Encoding.UTF8.GetBytes(toEncrypt);
 
             using (var hashmd5 = new MD5CryptoServiceProvider())
             {
-                keyArray = hashmd5.ComputeHash(UTF8Encoding.UTF8.GetBytes(key));
+                keyArray = hashmd5.ComputeHash(Encoding.UTF8.GetBytes(key));
                 hashmd5.Clear();
             }
 

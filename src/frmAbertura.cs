@@ -108,7 +108,7 @@ namespace ComunicadorA1
                             var arquivoExiste = File.Exists(path);
                             if (arquivoExiste)
                             {
-                                versao = decimal.Parse(FileVersionInfo.GetVersionInfo(path).FileVersion.ToString().Substring(0, 3));
+                                versao = decimal.Parse(FileVersionInfo.GetVersionInfo(path).FileVersion.Substring(0, 3));
                             }
 
                             if (decimal.Parse(val.Versao) > versao || !arquivoExiste)
@@ -162,7 +162,7 @@ namespace ComunicadorA1
 
                 Thread thread = new Thread(new ThreadStart(clienteRenave.IniciarClienteRenave))
                 {
-                    Name = $"Cliente Renave"
+                    Name = "Cliente Renave"
                 };
                 thread.Start();
                 Application.DoEvents();

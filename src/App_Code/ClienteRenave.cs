@@ -21,8 +21,7 @@ namespace ComunicadorA1.App_Code
 			{
 				DespachanteDto despachanteDto = new DespachanteDto();
 				string urlWsRenave = string.Format("{0}/cliente-autenticado", Util.BaseAddressWsRenave());
-				string wsRetorno;
-				wsRetorno = despachanteDto.ComunicadorDTO("", _certificadoLojista.Certificado, "cliente-autenticado", urlWsRenave, "GET", null, null, null, null, null, out string IdTransacao);
+				string wsRetorno = despachanteDto.ComunicadorDTO("", _certificadoLojista.Certificado, "cliente-autenticado", urlWsRenave, "GET", null, null, null, null, null, out string IdTransacao);
 				ClienteAutenticadoJson objRetorno = JsonConvert.DeserializeObject<ClienteAutenticadoJson>(wsRetorno);
 				if (objRetorno != null && !string.IsNullOrEmpty(objRetorno.cnpj))
 				{

@@ -44,11 +44,10 @@ namespace ComunicadorA1.DTO
                 {
                     using (var stream = httpResponse.GetResponseStream())
                     {
-                        using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
+                        using (var streamReader = new StreamReader(stream))
                         {
                             var result = streamReader.ReadToEnd();
 
-                            IdTransacao = null;
                             IdTransacao = Util.GravaTransacao(Token, TipoTransacao, httpResponse.StatusCode.ToString(), JsonEnvio ?? "", result, idEstabelecimento, Placa, IdSessao);
                             return result;
                         }
@@ -78,7 +77,7 @@ namespace ComunicadorA1.DTO
                             }
                             else
                             {
-                                if (wsRenave != null && !string.IsNullOrEmpty(wsRenave))
+                                if (!string.IsNullOrEmpty(wsRenave))
                                 {
                                     LogError.Append(" wsRenave: " + wsRenave);
                                     try
