@@ -33,8 +33,8 @@ namespace ComunicadorA1.App_Code
 					{
 						{"@CnpjEstabelecimento", objRetorno.cnpj}
 					};
-					ManutencaoDao _dao = new ManutencaoDao(Util.Encrypt("$renave$"));
-					List<Gateway> listaGateway = _dao.ExecutarProcedureList<Gateway>("stp_Tray_Sel", parameters);
+					ManutencaoDao dao = new ManutencaoDao(Util.Encrypt("$renave$"));
+					List<Gateway> listaGateway = dao.ExecutarProcedureList<Gateway>("stp_Tray_Sel", parameters);
 					if (listaGateway != null)
 					{
 						_certificadoLojista.ListaGateway = listaGateway;

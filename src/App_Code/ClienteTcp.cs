@@ -47,7 +47,7 @@ namespace ComunicadorA1.App_Code
                         Conectado = true;
                         stwEnviador = new StreamWriter(tcpClient.GetStream());
 
-                        JObject json2 = new JObject
+                        JObject jsonEnvio = new JObject
                         {
                             { "idSessao", -1 },
                             { "SerialNumber", _certificado.SerialNumber }
@@ -60,7 +60,7 @@ namespace ComunicadorA1.App_Code
                             CodigoTransacao = "IniciarConexao",
                             Url = null,
                             MetodoRequisicao = null,
-                            JsonEnvio = JsonConvert.SerializeObject(json2)
+                            JsonEnvio = JsonConvert.SerializeObject(jsonEnvio)
                         };
                         Util.GravaLog(tokenvazio, "ClienteTcp.cs", "IniciarClienteTcp", "Iniciar Cliente Tcp", string.Format("Connect {0}:{1}", _gateway.Ip, _gateway.Porta), false, true, _idEstabelecimento.ToString(), null, null, JsonConvert.SerializeObject(transacao));
                         stwEnviador.WriteLine(Util.Encrypt(JsonConvert.SerializeObject(transacao)));
@@ -89,10 +89,10 @@ namespace ComunicadorA1.App_Code
                     msg = strReceptor.ReadLine();
                     msg = Util.Decrypt(msg);
                     _mdiForm.AtualizaPictureBox(ref _pictureBox, "Amarela");
-                    TransacaoTcp x = JsonConvert.DeserializeObject<TransacaoTcp>(msg);
-                    if (x.CodigoTransacao == "IniciarConexao")
+                    TransacaoTcp transacaoRecebida = JsonConvert.DeserializeObject<TransacaoTcp>(msg);
+                    if (transacaoRecebida.CodigoTransacao == "IniciarConexao")
                     {
-                        if (!x.JsonRetorno.Contains("Erro"))
+                        if (!transacaoRecebida.JsonRetorno.Contains("Erro"))
                         {
                             Util.GravaLog(tokenvazio, "ClienteTcp.cs", "RecebeMensagens", "IniciarConexao", "idEstabelecimento " + _idEstabelecimento.ToString(), false, true, _idEstabelecimento.ToString(), null, null, msg);
                             _mdiForm.AtualizaPictureBox(ref _pictureBox, "Verde");
@@ -106,10 +106,10 @@ namespace ComunicadorA1.App_Code
                             return;
                         }
                     }
-                    else if (x.CodigoTransacao == "SondaConexaoAtiva")
+                    else if (transacaoRecebida.CodigoTransacao == "SondaConexaoAtiva")
                     {
                         _mdiForm.AtualizaPictureBox(ref _pictureBox, "Amarela");
-                        if (x.JsonEnvio.Contains("TESTE PORTA"))
+                        if (transacaoRecebida.JsonEnvio.Contains("TESTE PORTA"))
                         {
                             Util.GravaLog(tokenvazio, "ClienteTcp.cs", "RecebeMensagens", "SondaConexaoAtiva", "idEstabelecimento " + _idEstabelecimento.ToString(), false, true, _idEstabelecimento.ToString(), null, null, msg);
                             _mdiForm.AtualizaPictureBox(ref _pictureBox, "Verde");
@@ -118,12 +118,12 @@ namespace ComunicadorA1.App_Code
                     else
                     {
                         string wsRetorno = "";
-                        string txtPesquisa = "";
+                        string idTransacao = "";
                         var dtoDespachante = new DespachanteDto();
                         TransacaoTcp transacao;
                         try
                         {
-                            wsRetorno = dtoDespachante.ComunicadorDTO(_idEstabelecimento.ToString(), _certificado, x.CodigoTransacao, x.Url, x.MetodoRequisicao, x.JsonEnvio, x.Token, x.IdProcesso == 0 ? "" : x.IdProcesso.ToString(), x.Placa, x.IdSessao, out txtPesquisa);
+                            wsRetorno = dtoDespachante.ComunicadorDTO(_idEstabelecimento.ToString(), _certificado, transacaoRecebida.CodigoTransacao, transacaoRecebida.Url, transacaoRecebida.MetodoRequisicao, transacaoRecebida.JsonEnvio, transacaoRecebida.Token, transacaoRecebida.IdProcesso == 0 ? "" : transacaoRecebida.IdProcesso.ToString(), transacaoRecebida.Placa, transacaoRecebida.IdSessao, out idTransacao);
                         }
                         catch (Exception ex)
                         {
@@ -131,14 +131,14 @@ namespace ComunicadorA1.App_Code
                         }
                         transacao = new TransacaoTcp
                         {
-                            Token = x.Token,
-                            IdEstabelecimento = x.IdEstabelecimento,
-                            IdProcesso = x.IdProcesso,
-                            CodigoTransacao = x.CodigoTransacao,
-                            Url = x.Url,
-                            MetodoRequisicao = x.MetodoRequisicao,
-                            JsonEnvio = x.JsonEnvio,
-                            IdTransacao = txtPesquisa,
+                            Token = transacaoRecebida.Token,
+                            IdEstabelecimento = transacaoRecebida.IdEstabelecimento,
+                            IdProcesso = transacaoRecebida.IdProcesso,
+                            CodigoTransacao = transacaoRecebida.CodigoTransacao,
+                            Url = transacaoRecebida.Url,
+                            MetodoRequisicao = transacaoRecebida.MetodoRequisicao,
+                            JsonEnvio = transacaoRecebida.JsonEnvio,
+                            IdTransacao = idTransacao,
                             JsonRetorno = wsRetorno
                         };
                         _mdiForm.AtualizaPictureBox(ref _pictureBox, "Verde");
