@@ -33,12 +33,12 @@ namespace ComunicadorA1
         /// The response body is opened and disposed without being read; success is only that
         /// GetResponse returned without throwing.
         /// </summary>
-        public void ExecutarProcedure(string NomeProcedure, Dictionary<string, object> parametros)
+        public void ExecutarProcedure(string nomeProcedure, Dictionary<string, object> parametros)
         {
             var jsonData = new ParametroAPI
             {
                 Token = token,
-                NomeStoredProcedure = NomeProcedure,
+                NomeStoredProcedure = nomeProcedure,
                 parametros = parametros,
             };
 
@@ -116,13 +116,13 @@ namespace ComunicadorA1
                 // Only the built text reaches the log, not the stack trace. A failure of the log
                 // procedure itself is not logged through it again (GravaLog shows it), or each
                 // attempt would start the next until the stack overflows.
-                if (NomeProcedure != "stp_Sys_Log_Gravar")
+                if (nomeProcedure != "stp_Sys_Log_Gravar")
                     Util.GravaLog(
                         token,
                         "DAO/ManutencaoDAO.cs",
                         System.Reflection.MethodBase.GetCurrentMethod().Name,
                         "Tratamento de Erro",
-                        NomeProcedure,
+                        nomeProcedure,
                         isErro: true,
                         isLog: false,
                         idEstabelecimento: null,
@@ -135,13 +135,13 @@ namespace ComunicadorA1
             }
             catch (Exception ex)
             {
-                if (NomeProcedure != "stp_Sys_Log_Gravar")
+                if (nomeProcedure != "stp_Sys_Log_Gravar")
                     Util.GravaLog(
                         token,
                         "DAO/ManutencaoDAO.cs",
                         System.Reflection.MethodBase.GetCurrentMethod().Name,
                         "Tratamento de Erro",
-                        NomeProcedure,
+                        nomeProcedure,
                         isErro: true,
                         isLog: false,
                         idEstabelecimento: null,
