@@ -39,13 +39,13 @@ namespace ComunicadorA1
             catch (ErroExecucaoException erro)
             {
                 if (erro.ListaErro != null)
-                    MenssagemErro(erro.ListaErro[0].Mensagem);
+                    MensagemErro(erro.ListaErro[0].Mensagem);
                 else
-                    MenssagemErro(erro.Message);
+                    MensagemErro(erro.Message);
             }            
             catch (Exception erro)
             {
-                MenssagemErro(erro.Message);
+                MensagemErro(erro.Message);
             }            
         }
 
@@ -178,7 +178,7 @@ namespace ComunicadorA1
             return sBuilder.ToString();
         }
 
-        public static void MenssagemErro(string mensagem)
+        public static void MensagemErro(string mensagem)
         {
             WriteLogFile(mensagem);
             MessageBox.Show(mensagem, "", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);

@@ -80,7 +80,7 @@ namespace ComunicadorA1
                 }
                 else
                 {
-                    Util.MenssagemErro("Nenhum certificado encontrado." + Environment.NewLine + "O programa será finalizado.");
+                    Util.MensagemErro("Nenhum certificado encontrado." + Environment.NewLine + "O programa será finalizado.");
                     Environment.Exit(0);
                     DialogResult = DialogResult.Cancel;
                 }
@@ -123,7 +123,7 @@ namespace ComunicadorA1
             catch(Exception ex)
             {
                 Cursor.Current = Cursors.Default;
-                Util.MenssagemErro(ex.Message);
+                Util.MensagemErro(ex.Message);
             }
         }
 
