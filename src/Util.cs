@@ -53,7 +53,7 @@ namespace ComunicadorA1
         {
             var key = Util.Key();
             byte[] keyArray;
-            var toEncryptArray = Convert.FromBase64String(cipherString);
+            var toDecryptArray = Convert.FromBase64String(cipherString);
 
             using (var hashmd5 = new MD5CryptoServiceProvider())
             {
@@ -61,7 +61,7 @@ namespace ComunicadorA1
                 hashmd5.Clear();
             }
 
-            using (var rDel = new AesCryptoServiceProvider
+            using (var aes = new AesCryptoServiceProvider
             {
                 Key = keyArray,
                 Mode = CipherMode.ECB,
@@ -69,9 +69,9 @@ namespace ComunicadorA1
             })
             {
 
-                var cTransform = rDel.CreateDecryptor();
-                var resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
-                rDel.Clear();
+                var cTransform = aes.CreateDecryptor();
+                var resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
+                aes.Clear();
                 return Encoding.UTF8.GetString(resultArray);
             }
         }
@@ -196,10 +196,10 @@ namespace ComunicadorA1
             var dataRenave = "2017-01-11";
             var dataJudPlaca = "2019-11-26";
 
-            var diferenca = Convert.ToDateTime(dataAtual) - Convert.ToDateTime(dataRenave);
-            var diferenca2 = Convert.ToDateTime(dataAtual) - Convert.ToDateTime(dataJudPlaca);
+            var diferencaRenave = Convert.ToDateTime(dataAtual) - Convert.ToDateTime(dataRenave);
+            var diferencaJudPlaca = Convert.ToDateTime(dataAtual) - Convert.ToDateTime(dataJudPlaca);
 
-            key += diferenca.Days.ToString() + "KEY_SECRET_PLACEHOLDER" + diferenca2.Days.ToString();
+            key += diferencaRenave.Days.ToString() + "KEY_SECRET_PLACEHOLDER" + diferencaJudPlaca.Days.ToString();
             return key;
         }
 
@@ -215,7 +215,7 @@ namespace ComunicadorA1
                 hashmd5.Clear();
             }
 
-            using (var rDel = new AesCryptoServiceProvider
+            using (var aes = new AesCryptoServiceProvider
             {
                 Key = keyArray,
                 Mode = CipherMode.ECB,
@@ -223,9 +223,9 @@ namespace ComunicadorA1
             })
             {
 
-                var cTransform = rDel.CreateEncryptor();
+                var cTransform = aes.CreateEncryptor();
                 var resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
-                rDel.Clear();
+                aes.Clear();
                 return Convert.ToBase64String(resultArray, 0, resultArray.Length);
             }
         }
