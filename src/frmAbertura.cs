@@ -173,10 +173,9 @@ namespace ComunicadorA1
             }
         }        
 
-        private void FrmLogin_Paint(object sender, PaintEventArgs e)
+        private void FrmAbertura_Paint(object sender, PaintEventArgs e)
         {
-            // A linha do topo da faixa; o campo y1 guarda o ponto de arraste (FrmLogin_MouseMove).
-            int y1 = this.Height * 80 / 100;
+            int topoFaixa = this.Height * 80 / 100;
 
             int localalturaFinal = (this.Height * 21) / 100;
             Color color1 = Color.FromArgb(255, 21, 45, 67);
@@ -196,7 +195,7 @@ namespace ComunicadorA1
                                                     color4,
                                                     color4);
 
-            Rectangle rectTop = new Rectangle(0, y1, this.Width, localalturaFinal);
+            Rectangle rectTop = new Rectangle(0, topoFaixa, this.Width, localalturaFinal);
             e.Graphics.FillRectangle(lgBlack, rectTop);
 
             lgBlack = new LinearGradientBrush(new Point(0, 0),
@@ -205,7 +204,7 @@ namespace ComunicadorA1
                                                     color6);
 
             Pen picoPen = new Pen(lgBlack, 1);
-            e.Graphics.DrawLine(picoPen, 0, y1, this.Width, y1);
+            e.Graphics.DrawLine(picoPen, 0, topoFaixa, this.Width, topoFaixa);
 
 
             lgBlack = new LinearGradientBrush(new Point(0, 0),
@@ -227,7 +226,7 @@ namespace ComunicadorA1
             Application.DoEvents();
         }
 
-        private void FrmLogin_MouseMove(object sender, MouseEventArgs e)
+        private void FrmAbertura_MouseMove(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left)
             {
@@ -333,8 +332,8 @@ namespace ComunicadorA1
             Text = "Login";
             Activated += FrmAbertura_Activated;
             Load += FrmAbertura_Load;
-            Paint += FrmLogin_Paint;
-            MouseMove += FrmLogin_MouseMove;
+            Paint += FrmAbertura_Paint;
+            MouseMove += FrmAbertura_MouseMove;
             ResumeLayout(false);
             PerformLayout();
         }
